@@ -48,6 +48,9 @@ namespace Quantower.Tests
             Assert.True(hourly.Intraday);
             Assert.Equal(3600000L, hourly.StepMs);
             Assert.Equal(Ms(Day0.AddHours(50)), hourly.Ms[2]);
+
+            // One bar has no step to measure: a day is assumed.
+            Assert.False(Build(Bar(Day0.AddHours(5), 10)).Intraday);
         }
 
         private static BarSet Set(long stepMs, params DateTime[] times)

@@ -91,6 +91,20 @@ namespace Quantower.Tests
         }
 
         [Fact]
+        public void AverageRecalculatesOnRefreshWithNewSettings()
+        {
+            var bars = Flat(10);
+            bars[5] = (120, 99);
+            var average = new SelvenixAverage { Period = 5 };
+            using (var bmp = new Bitmap(Width, Height))
+                AddAndPaint(new HostChart(History(bars), Width, Height), average, bmp);
+            Assert.Equal((120 + 99) / 2.0, average.GetValue(0), 9);
+            average.Period = 2;
+            average.Refresh();
+            Assert.Equal(100, average.GetValue(0), 9);
+        }
+
+        [Fact]
         public void LevelsPaintThePivotHighAndLowAtTheirPrices()
         {
             var bars = Flat(40);
@@ -106,6 +120,40 @@ namespace Quantower.Tests
                 // Between the level's bar and the bar PeriodsAfter later.
                 Assert.Equal(levels.ColHigh.ToArgb(), bmp.GetPixel((int)(pitch * 12.5), (int)Math.Round(conv.GetChartY(110))).ToArgb());
                 Assert.Equal(levels.ColLow.ToArgb(), bmp.GetPixel((int)(pitch * 22.5), (int)Math.Round(conv.GetChartY(90))).ToArgb());
+            }
+        }
+
+        [Fact]
+        public void LevelsKeepTheNewestWithinTheirQuotaAndExtendTheLastBrokenLevel()
+        {
+            var bars = Flat(45);
+            bars[10] = (110, 99);
+            bars[20] = (113, 111);
+            bars[30] = (105, 99);
+            var chart = new HostChart(History(bars), Width, Height);
+            var levels = new SelvenixLevels { ShowHigh = 1 };
+            using (var bmp = new Bitmap(Width, Height))
+            {
+                AddAndPaint(chart, levels, bmp);
+                IChartWindowCoordinatesConverter conv = chart.MainWindow.CoordinatesConverter;
+                double pitch = (double)chart.MainWindow.ClientRectangle.Width / (45 + chart.RightOffset);
+                int axis = chart.MainWindow.ClientRectangle.Right + 3;
+                // Of the active highs at bars 20 and 30 only the newest is drawn.
+                Assert.Equal(levels.ColHigh.ToArgb(), bmp.GetPixel((int)(pitch * 32.5), (int)Math.Round(conv.GetChartY(105))).ToArgb());
+                Assert.NotEqual(levels.ColHigh.ToArgb(), bmp.GetPixel((int)(pitch * 22.5), (int)Math.Round(conv.GetChartY(113))).ToArgb());
+                // The high at bar 10, broken at bar 20, is extended with its price on the axis.
+                Assert.Equal(levels.ColBrokenExt.ToArgb(), bmp.GetPixel(axis, (int)Math.Round(conv.GetChartY(110))).ToArgb());
+            }
+        }
+
+        [Fact]
+        public void LevelsReportNoPriceDataOnTheChart()
+        {
+            var chart = new HostChart(History((double.NaN, double.NaN), (double.NaN, double.NaN)), Width, Height);
+            using (var bmp = new Bitmap(Width, Height))
+            {
+                Assert.Contains("Selvenix Levels: T: no price data", AddAndPaint(chart, new SelvenixLevels(), bmp));
+                Assert.True(StatusPixels(bmp, chart.MainWindow.ClientRectangle) > 20);
             }
         }
 
