@@ -56,6 +56,7 @@ namespace TradingPlatform.BusinessLayer.Chart
         private readonly int width;
         private readonly int height;
         private readonly DateTime[] times;
+        private readonly double low = double.MaxValue, high = double.MinValue;
         private readonly List<Indicator> indicators = new List<Indicator>();
         private Window[] windows;
 
@@ -70,6 +71,9 @@ namespace TradingPlatform.BusinessLayer.Chart
             {
                 IHistoryItem item = history[i, SeekOriginHistory.Begin];
                 times[i] = item != null ? item.TimeLeft : (i > 0 ? times[i - 1] : DateTime.MinValue);
+                if (item == null) continue;
+                Extend(ref low, ref high, item[PriceType.High]);
+                Extend(ref low, ref high, item[PriceType.Low]);
             }
             Layout();
         }
@@ -137,19 +141,11 @@ namespace TradingPlatform.BusinessLayer.Chart
             List<Indicator> separate = indicators.FindAll(i => i.SeparateWindow);
             int sub = separate.Count == 0 ? 0 : height / (3 + separate.Count);
             int plotWidth = width - AxisWidth;
-            double min = double.MaxValue, max = double.MinValue;
-            for (int i = 0; i < history.Count; i++)
-            {
-                IHistoryItem item = history[i, SeekOriginHistory.Begin];
-                if (item == null) continue;
-                Extend(ref min, ref max, item[PriceType.High]);
-                Extend(ref min, ref max, item[PriceType.Low]);
-            }
             windows = new Window[1 + separate.Count];
-            windows[0] = new Window(this, new Rectangle(0, 0, plotWidth, height - sub * separate.Count), min, max);
+            windows[0] = new Window(this, new Rectangle(0, 0, plotWidth, height - sub * separate.Count), low, high);
             for (int k = 0; k < separate.Count; k++)
             {
-                min = double.MaxValue; max = double.MinValue;
+                double min = double.MaxValue, max = double.MinValue;
                 foreach (LineSeries l in separate[k].LinesSeries)
                     for (int i = 0; i < l.Length; i++)
                         Extend(ref min, ref max, l.ValueAt(i));
@@ -168,19 +164,19 @@ namespace TradingPlatform.BusinessLayer.Chart
         {
             float body = BarsWidth;
             g.SetClip(w.ClientRectangle);
-            using (var up = new Pen(Color.FromArgb(38, 166, 154)))
-            using (var down = new Pen(Color.FromArgb(239, 83, 80)))
+            using (var up = new SolidBrush(Color.FromArgb(38, 166, 154)))
+            using (var down = new SolidBrush(Color.FromArgb(239, 83, 80)))
+            using (var upWick = new Pen(up))
+            using (var downWick = new Pen(down))
                 for (int i = 0; i < history.Count; i++)
                 {
                     IHistoryItem item = history[i, SeekOriginHistory.Begin];
                     if (item == null) continue;
                     double o = item[PriceType.Open], c = item[PriceType.Close];
-                    Pen pen = c >= o ? up : down;
                     float x = (float)BarCentre(i);
                     float yo = (float)w.GetChartY(o), yc = (float)w.GetChartY(c);
-                    g.DrawLine(pen, x, (float)w.GetChartY(item[PriceType.High]), x, (float)w.GetChartY(item[PriceType.Low]));
-                    using (var fill = new SolidBrush(pen.Color))
-                        g.FillRectangle(fill, x - body / 2, Math.Min(yo, yc), body, Math.Max(1, Math.Abs(yo - yc)));
+                    g.DrawLine(c >= o ? upWick : downWick, x, (float)w.GetChartY(item[PriceType.High]), x, (float)w.GetChartY(item[PriceType.Low]));
+                    g.FillRectangle(c >= o ? up : down, x - body / 2, Math.Min(yo, yc), body, Math.Max(1, Math.Abs(yo - yc)));
                 }
             g.ResetClip();
         }
@@ -190,18 +186,22 @@ namespace TradingPlatform.BusinessLayer.Chart
             g.SetClip(w.ClientRectangle);
             foreach (LineSeries l in ind.LinesSeries)
                 using (var pen = new Pen(l.Color, l.Width))
+                {
+                    PointF? prev = null;
                     for (int i = 0; i < l.Length; i++)
                     {
                         double v = l.ValueAt(i);
-                        if (double.IsNaN(v)) continue;
+                        if (double.IsNaN(v)) { prev = null; continue; }
                         float x = (float)BarCentre(i), y = (float)w.GetChartY(v);
-                        if (i > 0 && !double.IsNaN(l.ValueAt(i - 1)))
-                            g.DrawLine(pen, (float)BarCentre(i - 1), (float)w.GetChartY(l.ValueAt(i - 1)), x, y);
+                        if (prev.HasValue)
+                            g.DrawLine(pen, prev.Value, new PointF(x, y));
+                        prev = new PointF(x, y);
                         Color? marker = l.MarkerAt(i);
                         if (marker.HasValue)
                             using (var b = new SolidBrush(marker.Value))
                                 g.FillEllipse(b, x - 2, y - 2, 4, 4);
                     }
+                }
             g.ResetClip();
         }
 
