@@ -390,7 +390,8 @@ namespace Quantower
 
         public static float TextWidth(Graphics g, string text, Font font)
         {
-            return g.MeasureString(text, font, PointF.Empty, StringFormat.GenericTypographic).Width;
+            using (StringFormat sf = StringFormat.GenericTypographic)
+                return g.MeasureString(text, font, PointF.Empty, sf).Width;
         }
 
         public enum HAlign { Left, Center, Right }
@@ -399,7 +400,7 @@ namespace Quantower
         public static void DrawText(Graphics g, string text, Font font, Brush brush, float x, float y,
             HAlign h, VAlign v)
         {
-            StringFormat sf = StringFormat.GenericTypographic;
+            using StringFormat sf = StringFormat.GenericTypographic;
             float w = TextWidth(g, text, font);
             // The ascent in pixels is the font size scaled by the family's cell ascent over its em
             // height. This lets baseline alignment put the text's baseline at y.

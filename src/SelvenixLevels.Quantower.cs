@@ -259,7 +259,7 @@ namespace Quantower
             }
             // The clip is swapped to the unclipped region so the label can reach the axis outside
             // the plot area, then put back.
-            var save = g.Clip;
+            using var save = g.Clip;
             g.Clip = original;
             using (var b = new SolidBrush(col))
                 g.FillRectangle(b, left, py - half, right - left, 2 * half);
@@ -364,7 +364,7 @@ namespace Quantower
                     var geo = ChartGeometry.Create(this, args, r.Bars);
                     if (geo == null)
                         return;
-                    var original = g.Clip;
+                    using var original = g.Clip;
                     g.SetClip(geo.Plot);
                     g.SmoothingMode = SmoothingMode.AntiAlias;
 

@@ -407,7 +407,7 @@ namespace Quantower
 
             // The host's clip is kept so the axis marker can draw outside the plot and the clip
             // can be restored afterwards.
-            Region clip = g.Clip;
+            using Region clip = g.Clip;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
 
