@@ -129,11 +129,11 @@ namespace Quantower
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
             var r = new Result();
-            // A null bar set is reported as code -5 and nothing is sent to the native side.
+            // A null bar set is reported as ErrNoData and nothing is sent to the native side.
             r.Bars = SelvenixEngine.BuildBars(HistoricalData, Count);
             if (r.Bars == null)
             {
-                r.Code = -5;
+                r.Code = SelvenixEngine.ErrNoData;
             }
             else
             {
@@ -148,14 +148,14 @@ namespace Quantower
                     {
                         if (SelvenixNative.SetData(h, r.Bars.Bars, r.Bars.Count) < 0)
                         {
-                            code = -2;
+                            code = SelvenixEngine.ErrCalculation;
                         }
                         else
                         {
                             int n = SelvenixNative.LplCalculate(h, ref p);
                             if (n < 0)
                             {
-                                code = -2;
+                                code = SelvenixEngine.ErrCalculation;
                             }
                             else
                             {
@@ -164,7 +164,7 @@ namespace Quantower
                                 // array is kept.
                                 int got = n > 0 ? SelvenixNative.LplGetLevels(h, levels, n) : 0;
                                 if (got < 0)
-                                    code = -2;
+                                    code = SelvenixEngine.ErrCalculation;
                                 else
                                 {
                                     // The library may return fewer levels than it announced;

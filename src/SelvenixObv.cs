@@ -139,7 +139,7 @@ namespace Quantower
             // Stays empty when no bars could be built; it is only logged on success.
             string paramsFrom = "";
             if (r.Bars == null)
-                r.Code = -5;
+                r.Code = SelvenixEngine.ErrNoData;
             else
             {
                 int count = r.Bars.Count;
@@ -188,19 +188,19 @@ namespace Quantower
                         pushed = SelvenixNative.SetParameters(ptr, ref prm) == 0;
                     }
                     if (code == 0 && !pushed)
-                        code = -6;
+                        code = SelvenixEngine.ErrParameters;
                     if (code == 0 && SelvenixNative.SetData(ptr, r.Bars.Bars, count) < 0)
-                        code = -2;
+                        code = SelvenixEngine.ErrCalculation;
                     if (code == 0)
                     {
                         int cnt = SelvenixNative.LobvCalculate(ptr, ref p, r.Obv, r.Zone,
                                                              r.ZoneVolume, count);
                         // LobvCalculate returns -1 for its own failure and other negatives for
-                        // data errors; these map to codes -1 and -2.
+                        // data errors; these map to ErrNotLicensed and ErrCalculation.
                         if (cnt == -1)
-                            code = -1;
+                            code = SelvenixEngine.ErrNotLicensed;
                         else if (cnt < 0)
-                            code = -2;
+                            code = SelvenixEngine.ErrCalculation;
                         else
                             code = cnt;
                     }
