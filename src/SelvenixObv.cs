@@ -235,11 +235,11 @@ namespace Quantower
                 // Result index i counts from r.Bars.First in oldest-to-newest order, while
                 // SetValue offsets count back from the newest bar; bars older than the window give
                 // a negative offset and are skipped.
-                int srcIdx = curIdx - (r.Bars.First + i);
-                if (srcIdx < 0)
+                int shift = curIdx - (r.Bars.First + i);
+                if (shift < 0)
                     continue;
-                SetValue(r.Obv[i], 0, srcIdx);
-                LinesSeries[0].SetMarker(srcIdx, ZoneColour(r.Zone[i], lineColour));
+                SetValue(r.Obv[i], 0, shift);
+                LinesSeries[0].SetMarker(shift, ZoneColour(r.Zone[i], lineColour));
             }
 
             result = r;               // the OnPaintChart labels read this

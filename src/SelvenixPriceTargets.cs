@@ -24,7 +24,7 @@ namespace Quantower
         private const int StateNegNotAct = 16;
 
         // Result codes.
-        private const int CodeNoResult = -1;
+        private const int CodeNotLicensed = -1;
         private const int CodeBadData = -2;
         private const int CodeNoBars = -5;
         private const int CodeParamsRejected = -6;
@@ -246,9 +246,9 @@ namespace Quantower
                         LptParams old;
                         // The per-chart version is bumped only when the parameters differ from the
                         // last ones stored for this chart.
-                        bool pushed = !SelvenixEngine.ChartParams.TryGetValue(ck, out old) || !old.Equals(p);
+                        bool changed = !SelvenixEngine.ChartParams.TryGetValue(ck, out old) || !old.Equals(p);
                         SelvenixEngine.ChartParams[ck] = p;
-                        if (pushed)
+                        if (changed)
                             SelvenixEngine.ChartParamsVersion.AddOrUpdate(ck, 1, (k, v) => v + 1);
                         // Order matters: parameters, then data, then Calculate, then reads; each
                         // step is skipped once an earlier one fails.
@@ -257,9 +257,9 @@ namespace Quantower
                         else
                         {
                             int calc = SelvenixNative.Calculate(handle);
-                            // No result is kept as its own code; any other negative becomes bad
-                            // data.
-                            if (calc == CodeNoResult) code = CodeNoResult;
+                            // The licence refusal is kept as its own code; any other negative becomes
+                            // bad data.
+                            if (calc == CodeNotLicensed) code = CodeNotLicensed;
                             else if (calc < 0) code = CodeBadData;
                             else
                             {
@@ -331,7 +331,7 @@ namespace Quantower
 
         // Draw a native line, clipped at the right edge of the data (bar-index space) so that it never
         // crosses it. Returns 0 = visible (drawn if anything remains), 1 = cut off, 2 = entirely beyond.
-        private static int DrawLtLine(Graphics g, ChartGeometry geo, LptLine ln, Pen pen)
+        private static int DrawLptLine(Graphics g, ChartGeometry geo, LptLine ln, Pen pen)
         {
             double x1 = ln.X1, y1 = ln.Y1, x2 = ln.X2, y2 = ln.Y2;
             double edge = geo.EdgeIndex;
@@ -444,14 +444,14 @@ namespace Quantower
                     using (Pen thick = new Pen(c, 2f))
                     using (SolidBrush brush = new SolidBrush(c))
                     {
-                        DrawLtLine(g, geo, t.ThrustLine, thick);
-                        DrawLtLine(g, geo, t.OriginLine, pen);
-                        DrawLtLine(g, geo, t.ActivationLine, pen);
-                        int ts = DrawLtLine(g, geo, t.TargetLine, thick);
+                        DrawLptLine(g, geo, t.ThrustLine, thick);
+                        DrawLptLine(g, geo, t.OriginLine, pen);
+                        DrawLptLine(g, geo, t.ActivationLine, pen);
+                        int ts = DrawLptLine(g, geo, t.TargetLine, thick);
                         double tx1 = t.TargetLine.X1, ty1 = t.TargetLine.Y1, tx2 = t.TargetLine.X2, ty2 = t.TargetLine.Y2;
 
                         // percentage label: not shown on achieved targets
-                        bool compact = ShowPct && t.State != StateAchieved;
+                        bool withPct = ShowPct && t.State != StateAchieved;
                         string pct = t.TargetPercentage.ToString("0.00", CultureInfo.InvariantCulture) + "%";
 
                         // The target line's price at the data edge, used to place cut-off labels
@@ -459,14 +459,14 @@ namespace Quantower
                         double targetY = LineYAt(tx1, ty1, tx2, ty2, geo.EdgeIndex);
                         // A cut-off target whose edge price is already off the visible scale in
                         // its own direction gets no labels or axis marker.
-                        bool mouseUp = up ? (targetY > geo.YMax) : (targetY < geo.YMin);
+                        bool offScale = up ? (targetY > geo.YMax) : (targetY < geo.YMin);
 
                         if (ts == 0)
                         {
                             // arrowhead at the target end of the line
                             double ax1 = geo.X(tx1), ay1 = geo.Y(ty1), ax2 = geo.X(tx2), ay2 = geo.Y(ty2);
                             SelvenixEngine.ArrowHead(g, brush, ax1, ay1, ax2, ay2);
-                            if (compact)
+                            if (withPct)
                             {
                                 float w = SelvenixEngine.TextWidth(g, pct, font);
                                 // When the label would overrun the right edge it is right-aligned
@@ -477,11 +477,11 @@ namespace Quantower
                                     SelvenixEngine.DrawText(g, pct, font, brush, (float)(ax2 + 6), (float)ay2, SelvenixEngine.HAlign.Left, SelvenixEngine.VAlign.Baseline);
                             }
                         }
-                        else if (ts == 1 && !mouseUp)
+                        else if (ts == 1 && !offScale)
                         {
                             // Clamped to the visible price range so the axis marker stays on the
                             // scale; the labels use the unclamped price.
-                            double px = Math.Min(Math.Max(ty2, geo.YMin), geo.YMax);
+                            double markerPrice = Math.Min(Math.Max(ty2, geo.YMin), geo.YMax);
                             float ty = (float)geo.Y(targetY);
                             float xr = (float)(geo.XEdge - 6);
                             string priceText = SelvenixEngine.FormatFixed(ty2, TargetPriceDecimals);
@@ -494,7 +494,7 @@ namespace Quantower
                                 float bottom = ty - 2;
                                 // Each label moves one labelStep further from the line, so hidden
                                 // labels leave no gaps.
-                                if (compact) { SelvenixEngine.DrawText(g, pct, font, brush, xr, bottom, SelvenixEngine.HAlign.Right, SelvenixEngine.VAlign.Bottom); bottom -= labelStep; }
+                                if (withPct) { SelvenixEngine.DrawText(g, pct, font, brush, xr, bottom, SelvenixEngine.HAlign.Right, SelvenixEngine.VAlign.Bottom); bottom -= labelStep; }
                                 if (ShowTargetPrice) { SelvenixEngine.DrawText(g, priceText, font, brush, xr, bottom, SelvenixEngine.HAlign.Right, SelvenixEngine.VAlign.Bottom); bottom -= labelStep; }
                                 if (ShowDate) SelvenixEngine.DrawText(g, dateText, font, brush, xr, bottom, SelvenixEngine.HAlign.Right, SelvenixEngine.VAlign.Bottom);
                             }
@@ -502,13 +502,13 @@ namespace Quantower
                             {
                                 // stack below the target, top-aligned downwards: % then price then date
                                 float top = ty + 2;
-                                if (compact) { SelvenixEngine.DrawText(g, pct, font, brush, xr, top, SelvenixEngine.HAlign.Right, SelvenixEngine.VAlign.Top); top += labelStep; }
+                                if (withPct) { SelvenixEngine.DrawText(g, pct, font, brush, xr, top, SelvenixEngine.HAlign.Right, SelvenixEngine.VAlign.Top); top += labelStep; }
                                 if (ShowTargetPrice) { SelvenixEngine.DrawText(g, priceText, font, brush, xr, top, SelvenixEngine.HAlign.Right, SelvenixEngine.VAlign.Top); top += labelStep; }
                                 if (ShowDate) SelvenixEngine.DrawText(g, dateText, font, brush, xr, top, SelvenixEngine.HAlign.Right, SelvenixEngine.VAlign.Top);
                             }
                             // value-scale marker for the cut-off target (outside the clip)
                             g.Clip = clip;
-                            float my = (float)geo.Y(px);
+                            float my = (float)geo.Y(markerPrice);
                             g.DrawLine(thick, (float)geo.Plot.Right, my, (float)(geo.Plot.Right + AxisMarkerLength), my);
                         }
                     }
