@@ -273,7 +273,7 @@ namespace Quantower
                     long ms = s.Bars[i].TimestampMs;
                     // On daily or slower data, timestamps are rounded to the nearest UTC midnight.
                     // For example, 1.3 days in ms becomes 1 × 86400000.
-                    s.Bars[i].TimestampMs = (long)Math.Round(ms / 86400000.0) * MsPerDay;
+                    s.Bars[i].TimestampMs = (long)Math.Round((double)ms / MsPerDay) * MsPerDay;
                 }
             s.Ms = new long[s.Bars.Length];
             for (int i = 0; i < s.Bars.Length; i++)
@@ -319,7 +319,7 @@ namespace Quantower
             long step = s.StepMs;
             long last0 = ms[n - 1];
             int ahead = i - (n - 1);
-            if (step < 20L * 60 * 60 * 1000) return last0 + step * (long)ahead;
+            if (step < 20L * 60 * 60 * 1000) return last0 + step * ahead;
             // FloorDiv keeps the day and the time of day correct for timestamps before 1970, where
             // plain division would round toward zero.
             long day0 = FloorDiv(last0, MsPerDay);
@@ -341,7 +341,7 @@ namespace Quantower
             }
             // Steps from 3 up to 20 days are treated as weekly, and anything longer as monthly,
             // using calendar months from the last bar's day.
-            if (step < 20L * 24 * 60 * 60 * 1000) return last0 + (7L * MsPerDay) * (long)ahead;
+            if (step < 20L * 24 * 60 * 60 * 1000) return last0 + 7 * MsPerDay * ahead;
             DateTime d0 = Epoch.AddMilliseconds(day0 * MsPerDay).AddMonths(ahead);
             return (d0 - Epoch).Ticks / TimeSpan.TicksPerMillisecond + tod;
         }
@@ -359,7 +359,7 @@ namespace Quantower
         {
             try
             {
-                object tzInfo = (chart != null) ? (object)chart.CurrentTimeZone : null;
+                object tzInfo = chart != null ? chart.CurrentTimeZone : null;
                 if (tzInfo != null)
                 {
                     // The time zone object is read through reflection. The first TimeZoneInfo
@@ -431,7 +431,7 @@ namespace Quantower
         public static string FormatFixed(double v, int decimals)
         {
             // The number of decimals is limited to 0 through 10.
-            return v.ToString("F" + Math.Max(0, Math.Min(10, decimals)).ToString(), System.Globalization.CultureInfo.InvariantCulture);
+            return v.ToString("F" + Math.Max(0, Math.Min(10, decimals)), System.Globalization.CultureInfo.InvariantCulture);
         }
 
         private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);

@@ -184,7 +184,7 @@ namespace Quantower
                         // Setting this to 0 is applied to the local copy pushed to the engine.
                         prm.StoplossMethod = 0;   // OBV never reads the
                                                   // recommendation
-                        this.usedVersion = pver;
+                        usedVersion = pver;
                         pushed = SelvenixNative.SetParameters(ptr, ref prm) == 0;
                     }
                     if (code == 0 && !pushed)

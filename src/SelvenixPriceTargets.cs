@@ -272,7 +272,7 @@ namespace Quantower
                                 {
                                     // The engine may return fewer targets than announced; the
                                     // array is trimmed so Targets and Stops stay the same length.
-                                    if (got < calc) System.Array.Resize(ref targets, got);
+                                    if (got < calc) Array.Resize(ref targets, got);
                                     r.Targets = targets;
                                     r.Stops = new LptPoint[got][];
                                     for (int i = 0; i < got; i++)
@@ -284,7 +284,7 @@ namespace Quantower
                                         if (pn > 0)
                                         {
                                             int pg = SelvenixNative.GetStopLossPoints(handle, i, pts, pn);
-                                            if (pg < pn) System.Array.Resize(ref pts, Math.Max(0, pg));
+                                            if (pg < pn) Array.Resize(ref pts, Math.Max(0, pg));
                                         }
                                         r.Stops[i] = pts;
                                     }
@@ -509,7 +509,7 @@ namespace Quantower
                             // value-scale marker for the cut-off target (outside the clip)
                             g.Clip = clip;
                             float my = (float)geo.Y(markerPrice);
-                            g.DrawLine(thick, (float)geo.Plot.Right, my, (float)(geo.Plot.Right + AxisMarkerLength), my);
+                            g.DrawLine(thick, geo.Plot.Right, my, geo.Plot.Right + AxisMarkerLength, my);
                         }
                     }
 
