@@ -18,7 +18,6 @@ namespace Quantower
         private readonly RecalcGate gate = new RecalcGate();
 
         public SelvenixAverage()
-            : base()
         {
             Name = "Selvenix Average";
             Description = "Selvenix Average: midpoint of the highest High and lowest Low over Period bars";

@@ -101,7 +101,6 @@ namespace Quantower
         private readonly RecalcGate gate = new RecalcGate();
 
         public SelvenixLevels()
-            : base()
         {
             Name = "Selvenix Levels";
             Description = "Selvenix Levels: active and broken high and low levels";
