@@ -307,15 +307,15 @@ namespace Quantower
             {
                 // Only active levels use the extension quota; broken levels depend on the boolean
                 // settings alone.
-                bool plainNow = active && (high ? c.HighExt > 0 : c.LowExt > 0);
-                bool plainLast = !active && (high ? ExtLastBrokenHigh : ExtLastBrokenLow);
-                if (plainNow)
+                bool extendActive = active && (high ? c.HighExt > 0 : c.LowExt > 0);
+                bool extendBroken = !active && (high ? ExtLastBrokenHigh : ExtLastBrokenLow);
+                if (extendActive)
                 {
                     Segment(g, geo, l.EndIndex, geo.EdgeIndex, l.Price, col, 1, false);
                     AxisLabel(g, geo, original, l.Price, col, font);
                     if (high) c.HighExt--; else c.LowExt--;
                 }
-                else if (plainLast)
+                else if (extendBroken)
                 {
                     // A HitIndex equal to StartIndex is taken to mean no hit: the extension is
                     // then one solid line; otherwise it is solid up to the hit and dashed after
